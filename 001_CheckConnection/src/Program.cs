@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using System.Configuration;
 using System.Net;
 
 namespace CheckConnection
@@ -43,9 +44,10 @@ namespace CheckConnection
                 using (WebClient client = new WebClient())
                 {
                     // Opening the response stream is enough to prove reachability; the body is
-                    // never read, and disposing the stream closes the connection.
+                    // never read, and disposing the stream closes the connection. The appSettings key
+                    // UrlVersionGet, where present, replaces the built-in address.
                     using (             
-                        client.OpenRead("https://license.example/license_server/web/site/version")
+                        client.OpenRead(ConfigurationManager.AppSettings["UrlVersionGet"] ?? "https://license.example/license_server/web/site/version")
                     )
                     {
                         return "NoError";
