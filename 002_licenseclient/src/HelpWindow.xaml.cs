@@ -28,9 +28,8 @@ namespace license_client
         /// <returns>Index value</returns>
         private string I18N(string iName)
         {
-            // Every lookup goes through mainWindow, so only the MainWindow constructor gives this
-            // method a target. The sublicense and proxy constructors leave mainWindow null and any
-            // call from them throws a NullReferenceException.
+            // Every lookup goes through mainWindow, which the MainWindow, sublicense and proxy
+            // constructors set.
             return mainWindow.I18N(iName);
         }
 
@@ -64,10 +63,12 @@ namespace license_client
         /// Additionally, it sets the reference to SublicenseWindow for the client.
         /// </summary>
         /// <param name="sublicenseWindow">SublicenseWindow reference</param>
-        public HelpWindow(SublicenseWindow sublicenseWindow)
+        /// <param name="mainWindow">MainWindow reference</param>
+        public HelpWindow(SublicenseWindow sublicenseWindow, MainWindow mainWindow)
         {
             InitializeComponent();
             this.sublicenseWindow = sublicenseWindow;
+            this.mainWindow = mainWindow;
 
             InitializeComponents();
         }
@@ -77,10 +78,12 @@ namespace license_client
         /// Additionally, it sets the reference to ProxyWindow for the client.
         /// </summary>
         /// <param name="proxyWindow">ProxyWindow reference</param>
-        public HelpWindow(ProxyWindow proxyWindow)
+        /// <param name="mainWindow">MainWindow reference</param>
+        public HelpWindow(ProxyWindow proxyWindow, MainWindow mainWindow)
         {
             InitializeComponent();
             this.proxyWindow = proxyWindow;
+            this.mainWindow = mainWindow;
 
             InitializeComponents();
         }

@@ -361,13 +361,13 @@ namespace license_client
                              select nic.GetPhysicalAddress().ToString())
                              .FirstOrDefault();
             // PhysicalAddress.ToString yields uppercase hex without separators; every pair gets a
-            // colon after it, so "001A2B3C4D5E" becomes "00:1A:2B:3C:4D:5E:". Only the first
-            // interface that is up is used.
+            // colon after it and the last colon is cut, so "001A2B3C4D5E" becomes
+            // "00:1A:2B:3C:4D:5E". Only the first interface that is up is used.
             for (int i = 0, iCount = rawMac.Length; i < iCount; i += 2)
             {
                 mMacAddress = mMacAddress + rawMac.Substring(i, 2) + ":";
             }
-            if (string.IsNullOrEmpty(mMacAddress))
+            if (!string.IsNullOrEmpty(mMacAddress))
             {
                 mMacAddress = mMacAddress.Substring(0, mMacAddress.Length - 1);
             }
@@ -728,6 +728,10 @@ namespace license_client
                 // settings.json.
                 ReadLicenseFileSublicenseNo();
                 IsFloatingLicense();
+                // The customer box is enabled only while no license is active, so its state from
+                // before SetLicenseStatus picks "completed" for a new activation and "updated"
+                // when a license already existed.
+                bool isNewActivation = CustomerInput.IsEnabled;
                 SetLicenseStatus("1");
                 // Result 1 marks an update run, 2 a new activation.
                 if (this.mMode == "UPDATE")
@@ -738,9 +742,7 @@ namespace license_client
                 {
                     this.mResult = 2;
                 }
-                // The customer box is enabled only while no license is active, so this picks
-                // "completed" for a new activation and "updated" when a license already existed.
-                if (CustomerInput.IsEnabled)
+                if (isNewActivation)
                 {
                     ShowInfo(I18N("MsgLicenseComplete"));
                 }
@@ -1084,8 +1086,8 @@ namespace license_client
             string key1 = "7E3DA4F681B50C29";
             string key2 = "A79681FDC42BE350";
             string target = "";
-            // The loop stops while i < Length - 3, so the final group is not decoded.
-            for (int i = 0, iCount = (iSource.Length - 3); i < iCount; i += 3)
+            // The loop runs while i <= Length - 3, so every complete group is decoded.
+            for (int i = 0, iCount = (iSource.Length - 2); i < iCount; i += 3)
             {
                 Int32 c1 = key1.IndexOf((char)iSource[i]);
                 Int32 c2 = key2.IndexOf((char)iSource[i + 2]);
@@ -1572,7 +1574,8 @@ namespace license_client
         /// <param name="iMessage">The information to log.</param>
         public void Log(string iMessage)
         {
-
+            // One line per message, in the Ini folder beside settings.json.
+            File.AppendAllText(Path.GetDirectoryName(mSettingsJsonFN) + "\\license_client.log", DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + " " + iMessage.Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ") + Environment.NewLine);
         }
     }
 }

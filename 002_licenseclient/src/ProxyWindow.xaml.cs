@@ -95,7 +95,7 @@ namespace license_client
             {
                 // Hide does not raise Closing, so the main window stays hidden while help is open.
                 this.Hide();
-                HelpWindow helpWindow = new HelpWindow(this);
+                HelpWindow helpWindow = new HelpWindow(this, this._mainWindow);
                 helpWindow.Show();
             }
         }
@@ -151,9 +151,8 @@ namespace license_client
             string proxyPort = this.TextBoxProxyPort.Text;
             string proxyUser = this.TextBoxProxyUser.Text;
             string proxyPassword = this.TextBoxProxyPassword.Password;
-            // Only the manual option writes IsActive "1"; automatic is stored as IsActive "0" with
-            // Type "2".
-            string isActive = ((this.RadioUseProxy.IsChecked.GetValueOrDefault() == true) ? "1" : "0");
+            // The manual and the automatic option write IsActive "1"; Type tells them apart.
+            string isActive = ((this.RadioUseProxy.IsChecked.GetValueOrDefault() == true || this.RadioAutoProxy.IsChecked.GetValueOrDefault() == true) ? "1" : "0");
 
             int proxytype = this.GetProxyType();
 

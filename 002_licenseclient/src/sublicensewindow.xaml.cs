@@ -121,7 +121,7 @@ namespace license_client
             else if (e.Key.ToString() == "F1")
             {
                 Hide();
-                HelpWindow helpWindow = new HelpWindow(this);
+                HelpWindow helpWindow = new HelpWindow(this, mMainWindow);
                 helpWindow.Show();
             }
         }
