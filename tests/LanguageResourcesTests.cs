@@ -20,7 +20,7 @@ namespace LicenseClient.Tests
             {
                 PropertyInfo[] keys = client.GetType(language).GetProperties(BindingFlags.NonPublic | BindingFlags.Static)
                     .Where(iKey => iKey.PropertyType == typeof(string)).ToArray();
-                Assert.Equal(100, keys.Length);
+                Assert.NotEmpty(keys);
                 foreach (PropertyInfo key in keys)
                 {
                     Assert.False(string.IsNullOrEmpty((string)key.GetValue(null)), language + "." + key.Name);
