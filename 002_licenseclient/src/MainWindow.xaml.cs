@@ -285,12 +285,6 @@ namespace license_client
             {
                 Directory.CreateDirectory(strIniPath);
             }
-            // Read settings
-            this.mIsTalkative = GetSettingsFileParam("IsTalkative", "0") == "1";
-            // These reads depend on mSettingsJsonFN already being prefixed with the Ini folder
-            // above.
-            this.mIsFloatingLicense = GetSettingsFileParam("Floating", "0") == "1";
-            this.mUseAsFloatingLicense = GetSettingsFileParam("UseFloating", "0") == "1";
 
 
             // read language from Language.ini file
@@ -326,6 +320,12 @@ namespace license_client
             {
                 mResMngr = new ResourceManager("license_client.lang_en", Assembly.GetExecutingAssembly());
             }
+            // Read settings
+            this.mIsTalkative = GetSettingsFileParam("IsTalkative", "0") == "1";
+            // These reads depend on mSettingsJsonFN already being prefixed with the Ini folder
+            // above.
+            this.mIsFloatingLicense = GetSettingsFileParam("Floating", "0") == "1";
+            this.mUseAsFloatingLicense = GetSettingsFileParam("UseFloating", "0") == "1";
             // Controls exist only after this call, so UI text can be set only after it (from
             // ComputerNameStatus on).
             InitializeComponent();
