@@ -524,12 +524,19 @@ namespace license_client
             {
                 this.mErrCode = "";
                 this.mErrMsg = "";
-                string responseBody = await (await mInternet.GetAsync(this.UrlVersionGet)).Content.ReadAsStringAsync();
+                HttpResponseMessage response = await mInternet.GetAsync(this.UrlVersionGet);
+                // In silent mode the body is not parsed, so an error status, such as a proxy
+                // asking for authentication, must fail the test here (mResult -2).
+                if (this.mIsSilent)
+                {
+                    response.EnsureSuccessStatusCode();
+                }
+                string responseBody = await response.Content.ReadAsStringAsync();
                 // An empty body leaves mResult at 0.
                 if (responseBody.Length > 0)
                 {
-                    // In silent mode the body is not parsed at all, so any non-empty answer counts
-                    // as success (mResult 0).
+                    // In silent mode the body is not parsed at all, so any non-empty answer with a
+                    // success status counts as success (mResult 0).
                     if (!this.mIsSilent)
                     {
                         var json = JObject.Parse(responseBody.ToString());

@@ -217,12 +217,13 @@ namespace license_client
             string uriString = (proxyPort.Length == 0 || proxyName.Length == 0) ? url : (url + ":" + proxyPort);
             try
             {
-                // On any exception proxyName keeps the text as passed in, and that is what the
-                // caller receives.
-                proxyName = ((uriString.Length == 0) ? string.Empty : WebRequest.DefaultWebProxy.GetProxy(new Uri(uriString)).ToString());
+                // The typed address itself is the proxy; on any exception the caller receives ""
+                // and treats it as no proxy.
+                proxyName = ((uriString.Length == 0) ? string.Empty : new Uri(uriString).ToString());
             }
             catch (Exception)
             {
+                proxyName = string.Empty;
                 this._mainWindow.ShowError(uriString + this._mainWindow.I18N("MsgErrProxyURIinvalid") + Environment.NewLine + Environment.NewLine + this._mainWindow.I18N("MsgVerifyInfo"));
             }
             return proxyName;
@@ -284,7 +285,7 @@ namespace license_client
             else
             {
                 // Wait cursor and disabled window block a second test or submit while the request
-                // runs; both are reset after either caught exception.
+                // runs; both are reset after any caught exception, a timeout included.
                 Application.Current.Dispatcher.Invoke(delegate
                 {
                     Mouse.OverrideCursor = Cursors.Wait;
@@ -295,8 +296,11 @@ namespace license_client
                     // ServicePointManager is static, so this sets the protocols for the whole
                     // process; it must run before the request is sent.
                     ServicePointManager.SecurityProtocol = (SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
-                    this._asyncResponse = await (await httpClient.GetAsync(this._mainWindow.UrlVersionGet)).Content.ReadAsStringAsync();
-                    // Success is judged only by a non-empty body from UrlVersionGet.
+                    HttpResponseMessage response = await httpClient.GetAsync(this._mainWindow.UrlVersionGet);
+                    // An error status, such as a proxy asking for authentication, fails the test.
+                    response.EnsureSuccessStatusCode();
+                    this._asyncResponse = await response.Content.ReadAsStringAsync();
+                    // With a success status, success is judged by a non-empty body from UrlVersionGet.
                     if (this._asyncResponse.Equals(string.Empty))
                     {
                         this._mainWindow.ShowError(this.I18N("MsgErrCannotCreateProxy"));
@@ -313,6 +317,10 @@ namespace license_client
                 catch (NotSupportedException exception2)
                 {
                     this._mainWindow.ShowError(this.I18N("MsgErrHTTPSNotSupported"));
+                }
+                catch (OperationCanceledException)
+                {
+                    this._mainWindow.ShowError(this.I18N("MsgErrCannotCreateProxy"));
                 }
                 Application.Current.Dispatcher.Invoke(delegate
                 {

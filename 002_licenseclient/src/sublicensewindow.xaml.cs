@@ -69,7 +69,11 @@ namespace license_client
 
         private void Window_Activated(object sender, EventArgs e)
         {
-            OKButton.IsEnabled = false;
+            // Once a search has run, the OK button keeps the state that the selection gave it.
+            if (!mInitializedLicenselist)
+            {
+                OKButton.IsEnabled = false;
+            }
             if ((CustomerInput.Text.Length > 0) && (PasswordInput.Password.Length > 0) && (!mInitializedLicenselist))
             {
                 LookForLicenses();
@@ -268,8 +272,10 @@ namespace license_client
             finally
             {
                 StopSync();
-                mInitializedLicenselist = LicenseStackPanel.Children.Count > 0;
-                if (mInitializedLicenselist)
+                // Set after every search, found or not, so that activating the window does not
+                // search again.
+                mInitializedLicenselist = true;
+                if (LicenseStackPanel.Children.Count > 0)
                 {
                     mSelectedLicenseBtn = (Button)LicenseStackPanel.Children[0];
                     License_Click(mSelectedLicenseBtn, EventArgs.Empty);
