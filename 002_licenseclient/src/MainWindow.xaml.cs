@@ -229,7 +229,6 @@ namespace license_client
         private const string mAppDir = "ELEKTROMANAGER11";
         private const string mAppName = "ELEKTROMANAGER.exe";
         private const string mProcessNameEM = "ELEKTROMANAGER";
-        private const string mApplicationNo = "10000";
         public string SavedPassword { get; set; } = "";
         public string SavedCustomer { get; set; } = "";
         #endregion
@@ -1144,9 +1143,9 @@ namespace license_client
                 JObject json = JObject.Parse(File.ReadAllText(mProxyJsonFN));
                 if ((int)json["IsActive"] == 1)
                 {
-                    // Type 2 (cAutoProxy) uses the automatic handler; any other or missing Type
+                    // Type cAutoProxy (2) uses the automatic handler; any other or missing Type
                     // uses the manual proxy, which needs Uri, Username and Password in the file.
-                    if (json["Type"] != null && (int)json["Type"] == 2)
+                    if (json["Type"] != null && (int)json["Type"] == cAutoProxy)
                     {
                         mInternet = CreateAutomaticProxy();
                     }

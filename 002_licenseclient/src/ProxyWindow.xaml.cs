@@ -157,7 +157,7 @@ namespace license_client
             int proxytype = this.GetProxyType();
 
             string proxyUri = "";
-            if (proxytype == 1)
+            if (proxytype == MainWindow.cUseProxy)
             {
                 proxyUri = this.GenerateUri(proxyName, proxyPort);
                 // && binds tighter than ||, so an empty resolved URI, or an active manual proxy
@@ -239,16 +239,16 @@ namespace license_client
         /// </returns>
         private int GetProxyType()
         {
-            int type = 0;
+            int type = MainWindow.cNoProxy;
             // The radio buttons are not three-state, so IsChecked holds a value; automatic is
             // tested first. The code is saved as "Type".
             if (this.RadioAutoProxy.IsChecked.Value == true)
             {
-                type = 2;
+                type = MainWindow.cAutoProxy;
             }
             else if (this.RadioUseProxy.IsChecked.Value == true)
             {
-                type = 1;
+                type = MainWindow.cUseProxy;
             }
             return type;
         }
@@ -257,17 +257,17 @@ namespace license_client
         {
             int proxyType = this.GetProxyType();
             // With no proxy selected there is nothing to test and no message appears.
-            if (proxyType.Equals(0))
+            if (proxyType.Equals(MainWindow.cNoProxy))
             {
                 return;
             }
             HttpClient httpClient = null;
 
-            if (proxyType.Equals(2)) // type proxy --> automatic
+            if (proxyType.Equals(MainWindow.cAutoProxy)) // type proxy --> automatic
             {
                 httpClient = this._mainWindow.CreateAutomaticProxy();
             }
-            else if (proxyType.Equals(1) && !this.TextBoxProxyName.Text.Equals(string.Empty)) // type proxy --> use
+            else if (proxyType.Equals(MainWindow.cUseProxy) && !this.TextBoxProxyName.Text.Equals(string.Empty)) // type proxy --> use
             {
                 string proxyUri = this.GenerateUri(this.TextBoxProxyName.Text, this.TextBoxProxyPort.Text);
                 if (!proxyUri.Equals(string.Empty))

@@ -171,7 +171,7 @@ namespace license_client
                 {
                     ["I_CUSTOMER_NO"] = CustomerInput.Text,
                     ["I_PASSWORD"] = PasswordInput.Password,
-                    ["I_APPNO"] = "10000"
+                    ["I_APPNO"] = MainWindow.ApplicationNo
                 };
                 GetLicensesAsync(requestObject.ToString(Formatting.None));
             }
