@@ -1,8 +1,5 @@
 using IniParser;
 using IniParser.Model;
-using MediaColor = System.Windows.Media.Colors;
-using MediaBrush = System.Windows.Media.Brush;
-using MediaSolidColorBrush = System.Windows.Media.SolidColorBrush;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -18,9 +15,6 @@ using System.Reflection;
 using System.Windows.Controls;
 using System.Net.Http;
 using System.Windows.Media;
-using System.IO.Pipes;
-using System.Security.Permissions;
-using System.Windows.Threading;
 using System.Net.NetworkInformation;
 using System.Linq;
 
@@ -87,7 +81,7 @@ namespace license_client
         public const int cAutoProxy = 2;
         public const string ApplicationNo = "10000";
         public int Result { get { return mResult; } }
-        public string SettingsJsonFile { get { return mSettingsJsonFN; } } // used by "helpwindow"
+        public string SettingsJsonFile { get { return mSettingsJsonFN; } }
         /// <summary>
         /// In silent runs each request handler closes the window in its finally block when this is
         /// set, and closing ends the process with mResult as exit code.
@@ -187,9 +181,6 @@ namespace license_client
             CustomerLabel.Content = I18N("customerLabel");
             LicenseLabel.Content = I18N("licenseLabel");
             SublicenseLabel.Content = I18N("sublicenseLabel");
-            CustomerLabel.Content = I18N("customerLabel");
-            LicenseLabel.Content = I18N("licenseLabel");
-            SublicenseLabel.Content = I18N("sublicenseLabel");
             GetLicenseButton.Content = I18N("getLicenseButton");
             SublicenseButton.Content = I18N("sublicenseButton");
             ReleaseLicenseButton.Content = I18N("releaseLicenseButton");
@@ -265,7 +256,7 @@ namespace license_client
                 }
                 catch (Exception e)
                 {
-                    MessageBox.Show(e.Message.ToString() + Environment.NewLine + appIni, "License Client - ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(e.Message + Environment.NewLine + appIni, "License Client - ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
                     Application.Current.Shutdown();
                 }
             }
@@ -305,7 +296,7 @@ namespace license_client
                 }
                 catch (Exception e)
                 {
-                    MessageBox.Show(e.Message.ToString() + Environment.NewLine + mLanguageFile, "License Client - ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(e.Message + Environment.NewLine + mLanguageFile, "License Client - ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
                     Application.Current.Shutdown();
                 }
             }
@@ -345,7 +336,7 @@ namespace license_client
                 }
                 catch (Exception e)
                 {
-                    MessageBox.Show(e.Message.ToString() + Environment.NewLine + mIniServer, "License Client - ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(e.Message + Environment.NewLine + mIniServer, "License Client - ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
                     Application.Current.Shutdown();
                 }
             }
@@ -538,7 +529,7 @@ namespace license_client
                     // success status counts as success (mResult 0).
                     if (!this.mIsSilent)
                     {
-                        var json = JObject.Parse(responseBody.ToString());
+                        var json = JObject.Parse(responseBody);
                         if (json["O_ERR"] == null)
                         {
                             this.mErrCode = "-999";
@@ -614,8 +605,7 @@ namespace license_client
                 SaveLicenseDetails(iLicense, iSublicense, iCustomer); // because all other writes are derived from it
                 if (this.mIsTalkative)
                 {
-                    String i = "Request sublicense '" + iSublicense + "' for '" + mComputerName + "'...";
-                    ShowInfo(i);
+                    ShowInfo("Request sublicense '" + iSublicense + "' for '" + mComputerName + "'...");
                 }
                 // When the license is used as floating, the sublicense number is sent empty so the
                 // server chooses one. The password field is always sent empty.
@@ -844,8 +834,7 @@ namespace license_client
                 this.mErrMsg = "";
                 if (this.mIsTalkative)
                 {
-                    String i = "Release sublicense '" + iSublicense + "' for '" + mComputerName + "'...";
-                    ShowInfo(i);
+                    ShowInfo("Release sublicense '" + iSublicense + "' for '" + mComputerName + "'...");
                 }
                 this.StartSync();
                 ReleaseLicenseAsync(iSublicense);
@@ -869,7 +858,7 @@ namespace license_client
                     };
                 var content = new FormUrlEncodedContent(values);
                 string responseBody = await (await mInternet.PostAsync(UrlLicenseRelease, content)).Content.ReadAsStringAsync();
-                var json = JObject.Parse(responseBody.ToString());
+                var json = JObject.Parse(responseBody);
                 if (json["O_ERR"] == null)
                 {
                     this.mErrCode = "-999";
@@ -1201,7 +1190,7 @@ namespace license_client
                 proxy.Credentials = new NetworkCredential(userName: iUserName, password: iPassword);
             }
             // The second argument makes the client dispose the handler together with itself.
-            return new HttpClient(new HttpClientHandler { Proxy = proxy }, true); ;
+            return new HttpClient(new HttpClientHandler { Proxy = proxy }, true);
 
         }
         /// <summary>
@@ -1458,8 +1447,8 @@ namespace license_client
             SublicenseInput.IsEnabled = iIsEnabled;
             SublicenseButton.IsEnabled = iIsEnabled;
             ReleaseLicenseButton.IsEnabled = !iIsEnabled;
-            this.statusEllipse.Fill = iIsEnabled ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red) : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.LightGreen);
-            this.statusEllipse.Stroke = iIsEnabled ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red) : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.LightGreen);
+            this.statusEllipse.Fill = iIsEnabled ? new SolidColorBrush(Colors.Red) : new SolidColorBrush(Colors.LightGreen);
+            this.statusEllipse.Stroke = iIsEnabled ? new SolidColorBrush(Colors.Red) : new SolidColorBrush(Colors.LightGreen);
         }
 
 

@@ -152,7 +152,7 @@ namespace license_client
             string proxyUser = this.TextBoxProxyUser.Text;
             string proxyPassword = this.TextBoxProxyPassword.Password;
             // The manual and the automatic option write IsActive "1"; Type tells them apart.
-            string isActive = ((this.RadioUseProxy.IsChecked.GetValueOrDefault() == true || this.RadioAutoProxy.IsChecked.GetValueOrDefault() == true) ? "1" : "0");
+            string isActive = ((this.RadioUseProxy.IsChecked.GetValueOrDefault() || this.RadioAutoProxy.IsChecked.GetValueOrDefault()) ? "1" : "0");
 
             int proxytype = this.GetProxyType();
 
@@ -242,11 +242,11 @@ namespace license_client
             int type = MainWindow.cNoProxy;
             // The radio buttons are not three-state, so IsChecked holds a value; automatic is
             // tested first. The code is saved as "Type".
-            if (this.RadioAutoProxy.IsChecked.Value == true)
+            if (this.RadioAutoProxy.IsChecked.Value)
             {
                 type = MainWindow.cAutoProxy;
             }
-            else if (this.RadioUseProxy.IsChecked.Value == true)
+            else if (this.RadioUseProxy.IsChecked.Value)
             {
                 type = MainWindow.cUseProxy;
             }
@@ -289,7 +289,7 @@ namespace license_client
                 Application.Current.Dispatcher.Invoke(delegate
                 {
                     Mouse.OverrideCursor = Cursors.Wait;
-                    base.IsEnabled = false;
+                    this.IsEnabled = false;
                 });
                 try
                 {
@@ -310,11 +310,11 @@ namespace license_client
                         this._mainWindow.ShowInfo(this.I18N("MsgProxyCreated"));
                     }
                 }
-                catch (HttpRequestException exception1)
+                catch (HttpRequestException)
                 {
                     this._mainWindow.ShowError(this.I18N("MsgErrCannotCreateProxy"));
                 }
-                catch (NotSupportedException exception2)
+                catch (NotSupportedException)
                 {
                     this._mainWindow.ShowError(this.I18N("MsgErrHTTPSNotSupported"));
                 }
@@ -325,7 +325,7 @@ namespace license_client
                 Application.Current.Dispatcher.Invoke(delegate
                 {
                     Mouse.OverrideCursor = null;
-                    base.IsEnabled = true;
+                    this.IsEnabled = true;
                 });
             }
         }

@@ -98,7 +98,7 @@ namespace license_client
 
         private void SearchButton_Click(object sender, RoutedEventArgs e)
         {
-            if (rememberPasswordCheckbox.IsChecked.GetValueOrDefault() == true)
+            if (rememberPasswordCheckbox.IsChecked.GetValueOrDefault())
             {
                 mMainWindow.SavedPassword = PasswordInput.Password;
                 mMainWindow.SavedCustomer = CustomerInput.Text;
