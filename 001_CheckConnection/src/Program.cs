@@ -24,10 +24,10 @@ namespace CheckConnection
         private static void CheckConnection()
         {
             //// first check internet, if there is an internet connection, we could make an  request and receive a response
-            string internet = CheckForInternetConnection();
+            string state = CheckForInternetConnection();
             // The state is written on every run, so a stale "NoError" is replaced when the server
             // becomes unreachable.
-            SaveSublicenseInRegistry(internet);
+            SaveConnectionStateInRegistry(state);
         }
 
         /// <summary>
@@ -65,21 +65,21 @@ namespace CheckConnection
         /// <summary>
         /// Writes the connection state into the registry
         /// </summary>
-        /// <param name="valid"></param>
-        static void SaveSublicenseInRegistry(string valid)
+        /// <param name="state"></param>
+        static void SaveConnectionStateInRegistry(string state)
         {
-            RegistryKey key = GetSublicenseRegistryKey();
+            RegistryKey key = GetConnectionStateRegistryKey();
             // The main application reads this value; it is always either "NoError" or "Error".
-            key.SetValue("InternetError", valid);
+            key.SetValue("InternetError", state);
             key.Dispose();
             key.Close();
         }
 
         /// <summary>
-        /// Creates a registry key for the sublicense, if none exists
+        /// Creates the registry key for the connection state, if none exists
         /// </summary>
         /// <returns></returns>
-        static RegistryKey GetSublicenseRegistryKey()
+        static RegistryKey GetConnectionStateRegistryKey()
         {
             string regKey = @"SOFTWARE\BRIRIVEX";
             // OpenSubKey with writable access to HKLM needs administrator rights; without them it
