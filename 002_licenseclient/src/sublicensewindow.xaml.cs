@@ -1,12 +1,10 @@
 using System;
-using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Globalization;
 using System.Net.Http;
 using System.Threading;
 using System.Windows;
 using System.Windows.Input;
-using System.Windows.Markup;
 using System.Windows.Controls;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -14,7 +12,7 @@ using System.Collections.Generic;
 
 namespace license_client
 {
-    public partial class SublicenseWindow : Window, IComponentConnector
+    public partial class SublicenseWindow : Window
     {
         private bool mInitializedLicenselist = false;
         private string mLicense;
